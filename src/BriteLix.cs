@@ -10,13 +10,10 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml.Serialization;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Publishing;
 using Microsoft.SharePoint.Publishing.Fields;
 using Microsoft.SharePoint.Publishing.WebControls;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using System.Collections.Specialized;
 using System.Drawing;
@@ -341,20 +338,11 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
 
             if (stItems.Count == 1) return stItems[0];
 
-            int iCount = 0;
-            string sRes = "";
-            for (int i = 0; i < stItems.Count; i++)
+            string sRes = stItems[0];
+            for (int i = 1; i < stItems.Count; i++)
             {
-                if (iCount == 0) sRes = "<And>" + sRes;
-                sRes += stItems[i];
-                iCount++;
-                if (iCount == 2)
-                {
-                    iCount = 0;
-                    sRes += "</And>";
-                }
+                sRes = "<And>" + sRes + stItems[i] + "</And>";
             }
-            if (iCount == 1) sRes += "</And>";
             return sRes;
         }
 
@@ -807,6 +795,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             while (startIndx > -1)
             {
                 startIndx = ProcessStartTags(startIndx, ref strHtml, ref stackTags, ref isValid);
+                if (startIndx == -1) break;
                 if (isValid)
                 {
                     startIndx = ProcessEndTags(startIndx, ref strHtml, ref stackTags, ref isValid);
@@ -885,7 +874,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                  *  ПРИ ПОИСКЕ ЗАКРЫВАЮЩЕГО ТЭГА
                  */
                 index3 = strHtml.IndexOf("/>", tabInd);
-                if (index3 > -1 && index3 < index2)
+                if (index3 > -1 && index3 < strHtml.IndexOf('>', tabInd))
                 {
                     //этот тэг самозакрывающийся, следует его обойти
                     tabInd = strHtml.IndexOf('<', index3 + 2);

@@ -7,7 +7,6 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
     using System.Web.UI.WebControls.WebParts;
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Publishing.WebControls;
-    using Microsoft.SharePoint.WebControls;
     using Microsoft.SharePoint.WebPartPages;
 
     public class ListTickerToolPart : ToolPart

@@ -40,7 +40,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                         DataRow thisRow = dt.NewRow();
 
                         Guid itemWeb = new Guid(dr["WebId"].ToString());
-                        if ((wsrSearchScope) searchScope == wsrSearchScope.CurrentWeb)
+                        if ((wsrSearchScope) searchScope == wsrSearchScope.Site)
                         {
                             if (currentWebGuid != itemWeb)
                                 continue;

@@ -1,13 +1,11 @@
 using System.Web.UI;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Utilities;
 
 
 using System.Web;
-using Microsoft.SharePoint.Administration;
 using System.Web.UI.WebControls;
 
 using Microsoft.SharePoint.Publishing;
