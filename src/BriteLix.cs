@@ -30,10 +30,10 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
         #region HTML strings
 
         const string TickerString = "<br/><span class=\"ws_date\">{1}</span><br/>" +
-                                     "<span class=\"ws_title\"><a href={3}>{0}</a></span><br/>" +
+                                     "<span class=\"ws_title\"><a href=\"{3}\">{0}</a></span><br/>" +
                                      "<span class=\"ws_description\">{4}{2}</span><br/>";
 
-        const string ImageString = "<span class=\"ws_image_span\"><a href={2}><img src=\"{0}\" class=\"ws_image\" {1}/></a></span>";
+        const string ImageString = "<span class=\"ws_image_span\"><a href=\"{2}\"><img src=\"{0}\" class=\"ws_image\" {1}/></a></span>";
 
 
 
@@ -527,8 +527,18 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                         }
                         else
                         {
-                            mContent.ServerTemplate = Convert.ToInt32(currentWeb.ListTemplates[ListTypeName].Type).ToString();
-                            isDocLib = (currentWeb.ListTemplates[ListTypeName].BaseType == SPBaseType.DocumentLibrary);
+                            try
+                            {
+                                mContent.ServerTemplate = Convert.ToInt32(currentWeb.ListTemplates[ListTypeName].Type).ToString();
+                                isDocLib = (currentWeb.ListTemplates[ListTypeName].BaseType == SPBaseType.DocumentLibrary);
+                            }
+                            catch
+                            {
+                                errLabel.Visible = true;
+                                errLabel.Text = "List Type is not found. Check Property 'List Type'.";
+                                bError = true;
+                                return;
+                            }
                             if (mSearchScope != wsrSearchScope.SiteCollection)
                             {
                                 mContent.WebUrl = SPContext.Current.Web.ServerRelativeUrl;
@@ -681,6 +691,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                 int pos = linkUrl.LastIndexOf("/");
                 linkUrl = linkUrl.Substring(0, pos + 1) + "DispForm.aspx?ID=" + itemId + "&Source=" + Uri.EscapeDataString(this.Page.Request.Url.AbsolutePath);
             }
+            linkUrl = EncodeForTicker(linkUrl);
 
             string strDate = "";
             if (mColumnDateName != "")
@@ -735,7 +746,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             string descr = "";
             try
             {
-                descr = CutDescription(row[mColumnDescriptionName].ToString().Replace("'", "\\'").Replace("\r\n", ""));
+                descr = CutDescription(row[mColumnDescriptionName].ToString().Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r\n", "")).Replace("</", "<\\/");
             }
             catch
             { }

@@ -143,14 +143,14 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                     string name = ct.Name;
                     // Names longer than 29 characters are cut to 27 plus "...", giving 30
                     // characters, e.g. a 40-character name becomes its first 27 characters and an
-                    // ellipsis. Two long names sharing those 27 characters collapse to the same
-                    // key and Add throws.
+                    // ellipsis. The key is the full name, so two long names sharing those 27
+                    // characters stay two entries.
                     if (name.Length > 29)
                             name = name.Substring(0, 27) + "...";
                     // The display text is the possibly shortened name, but the value is the
                     // content type id, which is what ContentTypeId stores and what
                     // CreateChildControls selects by.
-                    lsNames.Add(name, ct.Id.ToString());
+                    lsNames.Add(ct.Name, new ListItem(name, ct.Id.ToString()));
                 }
             }
 
@@ -160,9 +160,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             cbContentTypes.Items.Add(li2);
             for (int i = 0; i < lsNames.Count; i++)
             {
-                string key = lsNames.GetKey(i).ToString();
-                ListItem li = new ListItem(key, lsNames[key].ToString());
-                cbContentTypes.Items.Add(li);
+                cbContentTypes.Items.Add((ListItem)lsNames.GetByIndex(i));
             }
 
             lsNames.Clear();
@@ -170,20 +168,19 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             foreach (SPListTemplate template in templates)
             {
                 string name = template.Name;
-                // Same 27-character truncation as for content types, with the same duplicate-key
-                // risk; the value kept is the full template name, which ListTypeName stores.
+                // Same 27-character truncation as for content types, keyed by the full name too;
+                // the value kept is the full template name, which ListTypeName stores, so two
+                // templates of the same name give one entry.
                 if (name.Length > 29)
                         name = name.Substring(0, 27) + "...";
-                lsNames.Add(name, template.Name);
+                lsNames[template.Name] = new ListItem(name, template.Name);
             }
 
             // Unlike the list and content type dropdowns, no blank entry is added here, so some
             // list template is always selected.
             for (int i = 0; i < lsNames.Count; i++)
             {
-                string key = lsNames.GetKey(i).ToString();
-                ListItem li = new ListItem(key, lsNames[key].ToString());
-                cbListTypes.Items.Add(li);
+                cbListTypes.Items.Add((ListItem)lsNames.GetByIndex(i));
             }
 
             // The values "Asc" and "Desc" must match SortDirection.ToString(), because
@@ -193,9 +190,8 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
         }
 
         /// <summary>
-        /// The dropdowns are filled in Init, before this runs, so setting SelectedValue here finds
-        /// the saved entries; a saved value that is no longer in the list makes the SelectedValue
-        /// assignment throw.
+        /// The dropdowns are filled in Init, before this runs, so selecting here finds the saved
+        /// entries; a saved value that is no longer in the list selects none.
         /// </summary>
         protected override void CreateChildControls()
         {
@@ -246,7 +242,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             tr.Cells.Add(cell);
             // This casts the selected web part again instead of using dr; both refer to the same
             // part.
-            this.cbListNames.SelectedValue = (this.ParentToolPane.SelectedWebPart as BriteLix).ListName;
+            this.cbListNames.SelectedIndex = cbListNames.Items.IndexOf(cbListNames.Items.FindByValue((this.ParentToolPane.SelectedWebPart as BriteLix).ListName));
             cell.Controls.Add(cbListNames);
 
             tr = new TableRow();
@@ -472,7 +468,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             cell.ColumnSpan = 2;
             tr.Cells.Add(cell);
             cell.CssClass = "UserSectionBody";
-            this.cbListTypes.SelectedValue = dr.ListTypeName;
+            this.cbListTypes.SelectedIndex = cbListTypes.Items.IndexOf(cbListTypes.Items.FindByValue(dr.ListTypeName));
             cell.Controls.Add(cbListTypes);
 
             tr = new TableRow();
@@ -489,7 +485,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             cell.ColumnSpan = 2;
             tr.Cells.Add(cell);
             cell.CssClass = "UserSectionBody";
-            this.cbContentTypes.SelectedValue = dr.ContentTypeId;
+            this.cbContentTypes.SelectedIndex = cbContentTypes.Items.IndexOf(cbContentTypes.Items.FindByValue(dr.ContentTypeId));
             cell.Controls.Add(cbContentTypes);
 
             tr = new TableRow();

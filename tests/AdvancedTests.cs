@@ -35,10 +35,14 @@ namespace BriteLix.Tests
         }
 
         [Fact]
-        public void ADisplayStartFieldThatIsNotFoundShowsTheErrorText()
+        public void ADisplayStartFieldOrListTypeThatIsNotFoundShowsTheErrorText()
         {
             string html = site.Get(site.Page("nostart", Advanced + "StartShowDateField=\"Nope\""));
             Assert.Contains("Field 'Nope' is not found!. Check Property 'Display Start Field'", html);
+            Assert.Empty(Site.Entries(html));
+
+            html = site.Get(site.Page("notype", Advanced.Replace("Announcements", "")));
+            Assert.Contains("List Type is not found. Check Property 'List Type'.", html);
             Assert.Empty(Site.Entries(html));
         }
     }

@@ -26,9 +26,11 @@ namespace BriteLix.Tests
         public void ThePaneOffersTheSitesChoicesWithThePartsValuesSelected()
         {
             string html = site.Get(site.Page("pane", Part + " SimpleMode=\"false\"", true));
-            Assert.Equal(new[] { "", "News", "*Notices" }, Options(html, "Select list name"));
-            Assert.Equal(new[] { "*All Content Types", "Announcement", "Item", "Press Release", "Quarterly Results Summary F..." }, Options(html, "Select content type"));
-            Assert.Equal(new[] { "*Announcements", "Custom List", "Document Library" }, Options(html, "Select list type"));
+            Assert.Equal(new[] { "", "Documents", "News", "*Notices" }, Options(html, "Select list name"));
+            Assert.Equal(new[] { "*All Content Types", "Announcement", "Item", "Press Release", "Quarterly Results Summary F...", "Quarterly Results Summary F..." },
+                         Options(html, "Select content type"));
+            Assert.Equal(new[] { "*Announcements", "Custom List", "Document Library", "Issue Tracking For Customer...", "Issue Tracking For Customer..." },
+                         Options(html, "Select list type"));
             Assert.Equal(new[] { "*Ascending", "Descending" }, Options(html, "Select Sorting Direction"));
         }
 
@@ -80,14 +82,14 @@ namespace BriteLix.Tests
             form["__EVENTTARGET"] = simpleMode;
             html = site.Post(page, form);
             Assert.Contains("Advanced Settings", html);
-            Assert.Equal(new[] { "", "News", "*Notices" }, Options(html, "Select list name"));
+            Assert.Equal(new[] { "", "Documents", "News", "*Notices" }, Options(html, "Select list name"));
 
             form = Site.Form(html);
             form[Site.Named(html, "Select search scope")] = "Current Site and Sub Sites";
             form["__EVENTTARGET"] = Site.Named(html, "Select search scope");
             html = site.Post(page, form);
             Assert.Matches("<select [^>]*disabled=\"disabled\"[^>]*title=\"Select list name\"", html);
-            Assert.Equal(new[] { "*", "News", "Notices" }, Options(html, "Select list name"));
+            Assert.Equal(new[] { "*", "Documents", "News", "Notices" }, Options(html, "Select list name"));
 
             form = Site.Form(html);
             form[simpleMode] = "on";

@@ -79,9 +79,9 @@ namespace BriteLix.Tests
             return text;
         }
 
-        // The ticker's entries, from the startup script that fills pauseContent.
+        // The ticker's entries, as the startup script that fills pauseContent gives them.
         public static List<string> Entries(string html) =>
-            Regex.Matches(html, @"pauseContent\[\d+\] = '((?:[^'\\]|\\.)*)';").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+            Regex.Matches(html, @"pauseContent\[\d+\] = '((?:[^'\\]|\\.)*)';").Cast<Match>().Select(m => Regex.Replace(m.Groups[1].Value, @"\\(.)", "$1")).ToList();
 
         // The titles that the entries link, in order.
         public static List<string> Titles(string html) =>

@@ -23,12 +23,21 @@ namespace BriteLix.Tests
             Assert.Equal(new[] { "Server upgrade", "Budget review", "Office move", "Holiday party", "Spring fair" }, Site.Titles(html));
             Assert.Equal(6, entries.Count);
             Assert.Equal("<br/><span class=\"ws_date\">" + new DateTime(2026, 11, 2).ToShortDateString() + "-" + new DateTime(2026, 11, 6).ToShortDateString() + "</span><br/>" +
-                         "<span class=\"ws_title\"><a href=http://127.0.0.1/teams/Lists/News/DispForm.aspx?ID=1&Source=%2Fsimple.aspx>Office move</a></span><br/>" +
-                         "<span class=\"ws_description\"><span class=\"ws_image_span\"><a href=http://127.0.0.1/teams/Lists/News/DispForm.aspx?ID=1&Source=%2Fsimple.aspx>" +
+                         "<span class=\"ws_title\"><a href=\"http://127.0.0.1/teams/Lists/News/DispForm.aspx?ID=1&amp;Source=%2Fsimple.aspx\">Office move</a></span><br/>" +
+                         "<span class=\"ws_description\"><span class=\"ws_image_span\"><a href=\"http://127.0.0.1/teams/Lists/News/DispForm.aspx?ID=1&amp;Source=%2Fsimple.aspx\">" +
                          "<img src=\"/images/news.svg\" class=\"ws_image\"  width=\"80\"  height=\"60\" /></a></span>" +
                          "<p>The teams move to the <b>new building on Elm Street</b></p>...</span><br/>", entries[2]);
             Assert.Equal("Lorlevo List Ticker and Aggregator - Trial Version", entries[5]);
             Assert.Contains("<a class=\"ms-addnew\" href=\"/teams/Lists/News/AllItems.aspx\">All Items</a>", html);
+        }
+
+        [Fact]
+        public void ADocumentsLinkAndDescriptionReachTheEntryAsTheyAre()
+        {
+            Site.Trial(0);
+            string entry = Site.Entries(site.Get(site.Page("documents", "ListName=\"Documents\" DescriptionField=\"Body\"")))[0];
+            Assert.Contains("<a href=\"http://127.0.0.1/teams/Documents/O&#39;Brien%20notes.txt\">Meeting notes</a>", entry);
+            Assert.Contains(@"Saved from C:\new\reports.", entry);
         }
 
         [Fact]
