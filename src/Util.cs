@@ -20,9 +20,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             //Здесь мы будем хранить полученную выборку
             DataTable resultTable = new DataTable();
 
-            SPWeb SiteWeb = SPContext.Current.Web;
-            Guid currentWebGuid = SiteWeb.ID;
-            SPUser currentUser = SiteWeb.CurrentUser;
+            Guid currentWebGuid = SPContext.Current.Web.ID;
 
             SPSecurity.RunWithElevatedPrivileges(delegate
             {
@@ -40,20 +38,20 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                         DataRow thisRow = dt.NewRow();
 
                         Guid itemWeb = new Guid(dr["WebId"].ToString());
-                        if ((wsrSearchScope) searchScope == wsrSearchScope.Site)
+                        if (searchScope == wsrSearchScope.Site)
                         {
                             if (currentWebGuid != itemWeb)
                                 continue;
                         }
 
-                        SPWeb CurrentWeb = SPContext.Current.Site.OpenWeb(itemWeb);
+                        SPWeb SourceWeb = SPContext.Current.Site.OpenWeb(itemWeb);
 
 
                         try
                         {
 
                             //Берём элемент
-                            SPList SourceList = CurrentWeb.Lists[new Guid(dr["ListId"].ToString())];
+                            SPList SourceList = SourceWeb.Lists[new Guid(dr["ListId"].ToString())];
                             SPListItem SourceItem = SourceList.GetItemById(Int32.Parse(dr["ID"].ToString()));
 
 
@@ -144,8 +142,8 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                         }
                         finally
                         {
-                            if (CurrentWeb != null)
-                                CurrentWeb.Dispose();
+                            if (SourceWeb != null)
+                                SourceWeb.Dispose();
                         }
 
 

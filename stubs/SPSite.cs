@@ -66,7 +66,6 @@ namespace Microsoft.SharePoint
         public Guid ID { get; }
         public string ServerRelativeUrl { get; }
         public SPWeb ParentWeb { get; }
-        public SPUser CurrentUser { get; } = new SPUser();
         public SPFieldCollection Fields { get; }
         public SPContentTypeCollection ContentTypes { get; }
         public SPListCollection Lists { get; }
@@ -88,8 +87,6 @@ namespace Microsoft.SharePoint
 
         public void Dispose() { }
     }
-
-    public class SPUser { }
 
     public static class SPSecurity
     {
