@@ -39,17 +39,9 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
 
         #endregion
 
-        #region Scripts
-
-        const string const_Ticker_SCRIPT = "scriptTicker";
-
-        #endregion
-
         #region Private fields
 
         private bool mFilterByAudience = false;
-
-        #region VirtualVariables
 
         private ContentByQueryWebPart mContent;
 
@@ -220,8 +212,6 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
 
         #endregion
 
-        #endregion
-
         private string mColumnDateName = "";
 
         private string mColumnStartShowDateName = "";
@@ -355,8 +345,8 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
 
             if (!Page.ClientScript.IsClientScriptBlockRegistered("TickerCssKey"))
             {
-                string filePath = "<link rel='stylesheet' type='text/css'\r\n                    href=\"" + _resPath + "LorlevoListTicker.css\"/>";
-                Page.ClientScript.RegisterClientScriptBlock(GetType(), "TickerCssKey", filePath);
+                string cssLink = "<link rel='stylesheet' type='text/css'\r\n                    href=\"" + _resPath + "LorlevoListTicker.css\"/>";
+                Page.ClientScript.RegisterClientScriptBlock(GetType(), "TickerCssKey", cssLink);
             }
 
             if (!Page.ClientScript.IsClientScriptBlockRegistered("ListTickerJS"))
@@ -433,9 +423,8 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
 
             if (mGroupBy != "")
             {
-                string innerName = "";
                 string fldID = "";
-                innerName = GetInnerName(mGroupBy, ref fldID);
+                string innerName = GetInnerName(mGroupBy, ref fldID);
                 if (innerName == "")
                 {
                     errLabel.Visible = true;
@@ -594,12 +583,12 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                     int iIndx = 0;
                     for (int i = 0; i < mContent.Data.Rows.Count; i++)
                     {
-                        sScripts += "pauseContent[" + i.ToString() + "] = '" + GetRowHtmlTitle(mContent.Data.Rows[i]).ToString() + "';";
+                        sScripts += "pauseContent[" + i.ToString() + "] = '" + GetRowHtmlTitle(mContent.Data.Rows[i]) + "';";
                         iIndx = i;
                     }
                     if (mContent.Data.Rows.Count == 1)
                     {
-                        sScripts += "pauseContent[1] = '" + GetRowHtmlTitle(mContent.Data.Rows[0]).ToString() + "';";
+                        sScripts += "pauseContent[1] = '" + GetRowHtmlTitle(mContent.Data.Rows[0]) + "';";
                         iIndx++;
                     }
                     if (bTrial)
@@ -665,13 +654,12 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
 
         private string CutDescription(string orgStr)
         {
-            int iIndex = mDescrCount;
-            if (orgStr.Length > iIndex)
+            if (orgStr.Length > mDescrCount)
             {
-                string resStr = orgStr.Substring(0, iIndex);
+                string resStr = orgStr.Substring(0, mDescrCount);
                 int spacePos = resStr.LastIndexOf(" ");
                 if (spacePos > -1) resStr = resStr.Substring(0, spacePos);
-                else resStr = resStr.Substring(0, iIndex - 3);
+                else resStr = resStr.Substring(0, mDescrCount - 3);
                 resStr = GetValidHtml(resStr);
                 resStr += "...";
 
@@ -706,9 +694,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                 {
                     try
                     {
-                        DateTime workDate;
-                        workDate = Convert.ToDateTime(checkDateStr);
-                        strDate = workDate.ToShortDateString();
+                        strDate = Convert.ToDateTime(checkDateStr).ToShortDateString();
                     }
                     catch
                     { strDate = ""; }
@@ -727,9 +713,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                 {
                     try
                     {
-                        DateTime workDate;
-                        workDate = Convert.ToDateTime(checkDateStr);
-                        strDate += "-" + workDate.ToShortDateString();
+                        strDate += "-" + Convert.ToDateTime(checkDateStr).ToShortDateString();
                     }
                     catch
                     { strDate = ""; }
@@ -847,30 +831,30 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
         /// <returns>Новый startIndx, с которого можно продолжить поиск</returns>
         private int ProcessStartTags(int startIndx, ref string strHtml, ref System.Collections.Generic.Stack<string> stackTags, ref bool allTagsValid)
         {
-            int tabInd = -1;
-            int index1 = -1;
-            int index2 = -1;
-            int index3 = -1;
-            int index4 = -1;
+            int tagStart = -1;
+            int tagEnd = -1;
+            int closingTagStart = -1;
+            int selfClosingEnd = -1;
+            int spacePos = -1;
             int retVal = -1;
 
 
             //ищем открывающий тэг, начиная с позиции startIndx
-            tabInd = strHtml.IndexOf('<', startIndx);
+            tagStart = strHtml.IndexOf('<', startIndx);
             //ищем конец открывающего тэга
-            index1 = strHtml.IndexOf('>', startIndx);
+            tagEnd = strHtml.IndexOf('>', startIndx);
 
             //ищем закрывающий тэг
-            index2 = strHtml.IndexOf("</", startIndx);            
+            closingTagStart = strHtml.IndexOf("</", startIndx);            
 
             //проверяем случай, когда нет закрывающего тэга
-            if (index2 == -1)
+            if (closingTagStart == -1)
             {
-                index2 = strHtml.Length;
+                closingTagStart = strHtml.Length;
             }
                 
 
-            while ((tabInd < index2) && tabInd > -1)
+            while ((tagStart < closingTagStart) && tagStart > -1)
             {
                 /*  Имеем необходимость поиска конечного "/>", который обозначает, что 
                  *  данный тег самозакрывающийся (например: <br />, <img ... />).
@@ -884,58 +868,56 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
                  *  ДАННУЮ ДЕЙСТВИИТЕЛЬНЫМ (allTagsValid = true) И ОБХОДИМ СИТУАЦИЮ
                  *  ПРИ ПОИСКЕ ЗАКРЫВАЮЩЕГО ТЭГА
                  */
-                index3 = strHtml.IndexOf("/>", tabInd);
-                if (index3 > -1 && index3 < strHtml.IndexOf('>', tabInd))
+                selfClosingEnd = strHtml.IndexOf("/>", tagStart);
+                if (selfClosingEnd > -1 && selfClosingEnd < strHtml.IndexOf('>', tagStart))
                 {
                     //этот тэг самозакрывающийся, следует его обойти
-                    tabInd = strHtml.IndexOf('<', index3 + 2);
+                    tagStart = strHtml.IndexOf('<', selfClosingEnd + 2);
                 }
                 else // Ok.  Продолжаем обработку
                 {                    
-                    string temp1 = "";
-                    string temp2 = "";
+                    string tag = "";
                     //Ищем конечный символ '>'
-                    index1 = strHtml.IndexOf('>', tabInd) + 1;
-                    if (index1 > 0)
+                    tagEnd = strHtml.IndexOf('>', tagStart) + 1;
+                    if (tagEnd > 0)
                     {
                         // Берем весь тэг, включая стартовый '<', и определяем 
                         // его "тип" - "div", "td", "span", "a" и т.д.
-                        temp1 = strHtml.Substring(tabInd, (index1 - tabInd));
+                        tag = strHtml.Substring(tagStart, (tagEnd - tagStart));
 
-                        // Определяем индекс конца типа тэга temp1
-                        index4 = temp1.IndexOf(' ');
-                        //возможна ситуация, когда индекса 4 =  -1.  это выполняется
+                        // Определяем индекс конца типа тэга tag
+                        spacePos = tag.IndexOf(' ');
+                        //возможна ситуация, когда spacePos = -1.  это выполняется
                         //для таких тегов, как <br>, <hr> - у них нету атрибутов, 
                         // поэтому тип в этих тегах заканчивается символом ">" 
                         //(см. выше описание запуска данного момента кода).
-                        if (index4 > -1)
+                        if (spacePos > -1)
                         {
                             // Оставляем тип тэга.
-                            temp1 = temp1.Substring(0, index4) + '>';
+                            tag = tag.Substring(0, spacePos) + '>';
                         }
 
-                        temp2 = temp1.Insert(1, "/");
                         //Спихиываем в стэк временный тег, соответствующий
-                        //typ(temp1) тэга
-                        stackTags.Push(temp2);
+                        //typ(tag) тэга
+                        stackTags.Push(tag.Insert(1, "/"));
                     }
                     else //вырожденный случай - корявый тэг
                     {
                         allTagsValid = false;
-                        return tabInd;
+                        return tagStart;
                     }
 
-                    tabInd = strHtml.IndexOf('<', index1);
+                    tagStart = strHtml.IndexOf('<', tagEnd);
                 }
             }
             //Получаем конец "начального тэга"
-            if (tabInd > -1)
+            if (tagStart > -1)
             {
-                retVal = tabInd;
+                retVal = tagStart;
             }
             else
             {
-                retVal = index1;
+                retVal = tagEnd;
             }
 
             allTagsValid = true;
@@ -956,46 +938,43 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
         /// <returns>Новый startIndx, с которого можно продолжить поиск</returns>
         private int ProcessEndTags(int startIndx, ref string strHtml, ref System.Collections.Generic.Stack<string> stackTags, ref bool allTagsValid)
         {
-            string temp1;
-            int tabInd = -1;
-            int index1 = -1;
-            int index2 = -1;
+            int tagStart = -1;
+            int tagEnd = -1;
+            int closingTagStart = -1;
             int retVal = -1;
 
             //Ищем индекс начала закрывающего тега "</"
-            index2 = strHtml.IndexOf("</", startIndx); 
+            closingTagStart = strHtml.IndexOf("</", startIndx); 
             //индекс начала открывающего тэга "<"
-            tabInd = strHtml.IndexOf('<', startIndx);
+            tagStart = strHtml.IndexOf('<', startIndx);
 
-            while (index2 == tabInd && index2 > -1)
+            while (closingTagStart == tagStart && closingTagStart > -1)
             {
                 // Ищем конец закрывающего тэга.
-                index1 = strHtml.IndexOf('>', index2);
-                if (index1 == -1)
+                tagEnd = strHtml.IndexOf('>', closingTagStart);
+                if (tagEnd == -1)
                 {
                     break;
                 }
-                // "index1 + 1 - index2" - размер закрывающего тэга.
-                temp1 = strHtml.Substring(index2, (index1 - index2 + 1));
                 //Удаляем верхний тэг в стэке
                 stackTags.Pop();
-                index2 = strHtml.IndexOf("</", index1);
-                tabInd = strHtml.IndexOf('<', index1);
+                closingTagStart = strHtml.IndexOf("</", tagEnd);
+                tagStart = strHtml.IndexOf('<', tagEnd);
 
             }
 
-            if (index1 > -1)
+            if (tagEnd > -1)
             {
-                retVal = index1;
+                retVal = tagEnd;
                 allTagsValid = true;
 
             }
             else
             {
-                if (index2 > -1)
+                if (closingTagStart > -1)
                 {
                     allTagsValid = false;
-                    retVal = index2;
+                    retVal = closingTagStart;
                 }
             }
 
