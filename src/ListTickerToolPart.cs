@@ -13,7 +13,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
     {
         protected Table simpleTable, advancedTable;
         protected CheckBox cbSimpleMode;
-        protected DropDownList cbSiteCollection;
+        protected DropDownList cbSearchScope;
         protected CheckBox cbFilterByAudience;
         protected DropDownList cbListNames;
         protected DropDownList cbContentTypes, cbListTypes, cbSortDir;
@@ -33,12 +33,12 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             cbSimpleMode.AutoPostBack    = true;
             cbSimpleMode.CheckedChanged += new EventHandler(cbSimpleMode_CheckedChanged);
             cbSimpleMode.ToolTip         = "Data Roller Mode";
-            cbSiteCollection     = new DropDownList();
-            cbSiteCollection.Items.Add("Current Site");
-            cbSiteCollection.Items.Add("Current Site and Sub Sites");
-            cbSiteCollection.Items.Add("Entire Site Collection");
-            cbSiteCollection.AutoPostBack = true;
-            cbSiteCollection.ToolTip      = "Select search scope";
+            cbSearchScope        = new DropDownList();
+            cbSearchScope.Items.Add("Current Site");
+            cbSearchScope.Items.Add("Current Site and Sub Sites");
+            cbSearchScope.Items.Add("Entire Site Collection");
+            cbSearchScope.AutoPostBack = true;
+            cbSearchScope.ToolTip      = "Select search scope";
             cbFilterByAudience = new CheckBox();
             cbFilterByAudience.ToolTip = "Filter By Audience";
             tbGroupByField       = new TextBox();
@@ -88,18 +88,18 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
         private void ListTickerToolPart_PreRender(object sender, EventArgs e)
         {
             // This runs in PreRender, after ApplyChanges and the postback from cbSimpleMode or
-            // cbSiteCollection, so visibility and the list picker's enabled state follow the
+            // cbSearchScope, so visibility and the list picker's enabled state follow the
             // values just posted rather than those loaded in CreateChildControls.
             advancedTable.Visible = !cbSimpleMode.Checked;
             if (cbSimpleMode.Checked)
                 this.cbListNames.Enabled = true;
             else
             {
-                // Index 0 of cbSiteCollection is "Current Site", so any wider scope clears the
+                // Index 0 of cbSearchScope is "Current Site", so any wider scope clears the
                 // list name and disables the list picker, because a cross-site query has no single
                 // list to name. The list can be chosen only in simple mode or with the
                 // current-site scope.
-                if (cbSiteCollection.SelectedIndex > 0)
+                if (cbSearchScope.SelectedIndex > 0)
                 {
                     // The empty value matches the blank first entry added in Init, so
                     // SelectedValue can be set to it without an out-of-range error.
@@ -156,8 +156,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
 
             // The empty value stands for no content type filter and is listed first, outside the
             // sorted entries.
-            ListItem li2 = new ListItem("All Content Types", "");
-            cbContentTypes.Items.Add(li2);
+            cbContentTypes.Items.Add(new ListItem("All Content Types", ""));
             for (int i = 0; i < lsNames.Count; i++)
             {
                 cbContentTypes.Items.Add((ListItem)lsNames.GetByIndex(i));
@@ -240,9 +239,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             cell = new TableCell();
             cell.ColumnSpan = 2;
             tr.Cells.Add(cell);
-            // This casts the selected web part again instead of using dr; both refer to the same
-            // part.
-            this.cbListNames.SelectedIndex = cbListNames.Items.IndexOf(cbListNames.Items.FindByValue((this.ParentToolPane.SelectedWebPart as BriteLix).ListName));
+            this.cbListNames.SelectedIndex = cbListNames.Items.IndexOf(cbListNames.Items.FindByValue(dr.ListName));
             cell.Controls.Add(cbListNames);
 
             tr = new TableRow();
@@ -451,8 +448,8 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
             tr.Cells.Add(cell);
             // The scope enum is mapped to the dropdown by index, so the order of the three items
             // added in the constructor must match the numeric values of wsrSearchScope.
-            cbSiteCollection.SelectedIndex = (int)dr.SearchScope;
-            cell.Controls.Add(cbSiteCollection);
+            cbSearchScope.SelectedIndex = (int)dr.SearchScope;
+            cell.Controls.Add(cbSearchScope);
 
             tr = new TableRow();
             this.advancedTable.Rows.Add(tr);
@@ -611,7 +608,7 @@ namespace Lorlevo.SPS2010.WebParts.BriteLix
 
             // The cast relies on the dropdown order matching wsrSearchScope, the inverse of the
             // mapping made in CreateChildControls.
-            wp.SearchScope = (wsrSearchScope)this.cbSiteCollection.SelectedIndex;
+            wp.SearchScope = (wsrSearchScope)this.cbSearchScope.SelectedIndex;
             // Anything other than "Asc" is saved as Desc.
             if (cbSortDir.SelectedValue == "Asc")
                 wp.SortDir = ContentByQueryWebPart.SortDirection.Asc;
